@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using AppKit;
 using Foundation;
 using CoreGraphics;
-using macApi;
+using static mapUpdate.macApi;
 using System.IO;
 using mapUpdate.Properties;
 

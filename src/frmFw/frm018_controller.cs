@@ -5,7 +5,7 @@ using System;
 using AppKit;
 using Foundation;
 using CoreGraphics;
-using macApi;
+using static mapUpdate.macApi;
 
 namespace mapUpdate
 {
