@@ -72,7 +72,7 @@ namespace Foundation
         static readonly BlockingCollection<Item> queue = new BlockingCollection<Item>();
         static readonly Queue<Item> deferred = new Queue<Item>();
         static readonly object sync = new object();
-        static long lastId, takenId = -1, idleMark = -1;
+        static long lastId, takenId, idleMark = -1;
         static bool idle;
         internal static int ModalDepth;
 
