@@ -286,11 +286,18 @@ namespace AppKit
 
         internal static void Unregister() => File.Delete(Mine);
 
+        /// <summary>動いているプロセス (スレッドIDではない)</summary>
+        static bool Alive(int pid)
+        {
+            try { return File.ReadAllLines("/proc/" + pid + "/status").Contains("Tgid:\t" + pid); }
+            catch (IOException) { return false; }
+        }
+
         internal static NSRunningApplication[] List()
         {
             if (!Directory.Exists(dir)) return new NSRunningApplication[0];
             return Directory.GetFiles(dir)
-                .Where(f => int.TryParse(Path.GetFileName(f), out int pid) && Directory.Exists("/proc/" + pid))
+                .Where(f => int.TryParse(Path.GetFileName(f), out int pid) && Alive(pid))
                 .Select(f => new NSRunningApplication { ProcessIdentifier = int.Parse(Path.GetFileName(f)), BundleIdentifier = File.ReadAllText(f) })
                 .ToArray();
         }

@@ -2181,11 +2181,11 @@ namespace mapUpdate
                     List<string> checkSumValue = getCheckSumValue(filename);
 
                     //ダウンロード済みデータのハッシュ値取得
+                    fileHash = string.Empty;
                     BeginInvokeOnMainThread(() =>
                     {
                         mainGetFileMD5Hash(ckFiles[i]);
                     });
-                    fileHash = string.Empty;
                     while (fileHash == string.Empty)
                     {
                     }
