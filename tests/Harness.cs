@@ -58,6 +58,17 @@ namespace MapUpdate.Tests
             foreach (string f in Directory.GetFiles(Data + "/" + version)) File.Copy(f, Navi + "/" + Path.GetFileName(f));
         }
 
+        /// <summary>最新年度の地図を写して、別の地図バージョンを地図データに加える</summary>
+        public void AddVersion(string version, int year)
+        {
+            Directory.CreateDirectory(Data + "/" + version);
+            foreach (string f in Directory.GetFiles(Data + "/" + Version(Year))) File.Copy(f, Data + "/" + version + "/" + Path.GetFileName(f));
+            byte[] all = File.ReadAllBytes(Data + "/" + version + "/ALLDATA.KWI");
+            Encoding.ASCII.GetBytes(version).CopyTo(all, 424);
+            File.WriteAllBytes(Data + "/" + version + "/ALLDATA.KWI", all);
+            File.WriteAllText(Data + "/" + version + ".info", $"CMU{(Year - 3) % 100} {Year - 3}-{Year} {year} {year}/05");
+        }
+
         public void StartServer(params string[] options)
         {
             var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };

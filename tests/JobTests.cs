@@ -100,7 +100,7 @@ namespace MapUpdate.Tests
             app.Send("click btnUpdate", "wait [E002]", "click btn1");
             app.WaitFor("[E002]");
             File.WriteAllText(env.Cards, card);
-            app.Send("mount");
+            app.Send("click btnSDReload");
             app.WaitFor("[lblUpdExists] 有り");
             app.End();
 
@@ -111,7 +111,7 @@ namespace MapUpdate.Tests
             app.WaitFor("[E003]");
             Assert.DoesNotContain("[lblSDInsertMsg]", app.Output);
             File.WriteAllText(env.Cards, card);
-            app.Send("click btn1", "click btnSDReload");
+            app.Send("click btn1", "mount");
             app.WaitFor("[lblUpdExists] 有り");
             app.End();
         }
@@ -163,15 +163,12 @@ namespace MapUpdate.Tests
         {
             using var env = new Env();
             string old = Env.Version(Env.Year - 5);
-            Directory.CreateDirectory(env.Data + "/" + old);
-            foreach (string f in Directory.GetFiles(env.Data + "/" + Old)) File.Copy(f, env.Data + "/" + old + "/" + Path.GetFileName(f));
-            File.WriteAllText(env.Data + "/" + old + ".info", File.ReadAllText(env.Data + "/" + Old + ".info").Replace(" " + (Env.Year - 2) + " ", " " + (Env.Year - 5) + " "));
+            env.AddVersion(old, Env.Year - 5);
             env.StartServer();
             env.PutMap(old);
             string screen = env.Run("wait なし", "click btnUpdate", "wait [W005]", "click btn1");
             Assert.Contains("[W005]", screen);
-            Assert.Contains("ALLDATA.KWI", Directory.GetFiles(env.Navi).Select(Path.GetFileName));
-            Assert.Equal(File.ReadAllBytes(env.Data + "/" + old + "/MAPDATA.KWI"), File.ReadAllBytes(env.Navi + "/MAPDATA.KWI"));
+            Assert.Equal(File.ReadAllBytes(env.Data + "/" + old + "/ALLDATA.KWI"), File.ReadAllBytes(env.Navi + "/ALLDATA.KWI"));
 
             using var env2 = new Env();
             env.Dispose();

@@ -136,15 +136,8 @@ namespace MapUpdate.Tests
         {
             using var env = new Env();
             int y = Env.Year;
-            foreach (var (version, year) in new[] { ("MMM4M0JP" + y + "002", y), (Env.Version(y + 2), y + 2) })
-            {
-                Directory.CreateDirectory(env.Data + "/" + version);
-                foreach (string f in Directory.GetFiles(env.Data + "/" + Env.Version(y))) File.Copy(f, env.Data + "/" + version + "/" + Path.GetFileName(f));
-                byte[] all = File.ReadAllBytes(env.Data + "/" + version + "/ALLDATA.KWI");
-                Encoding.ASCII.GetBytes(version).CopyTo(all, 424);
-                File.WriteAllBytes(env.Data + "/" + version + "/ALLDATA.KWI", all);
-                File.WriteAllText(env.Data + "/" + version + ".info", $"CMU{(y - 3) % 100} {y - 3}-{y} {year} {year}/05");
-            }
+            env.AddVersion("MMM4M0JP" + y + "002", y);
+            env.AddVersion(Env.Version(y + 2), y + 2);
             env.StartServer();
             string screen = env.Run("wait 有り", "click btnUpdate", "wait [I001]", "click btnYes", "wait [I002]", "click btn1", "wait なし");
             Assert.Contains($"[lblMapVersionAft] {y}年度版", screen);

@@ -286,10 +286,14 @@ namespace AppKit
 
         internal static void Unregister() => File.Delete(Mine);
 
-        /// <summary>動いているプロセス (スレッドIDではない)</summary>
+        /// <summary>動いているプロセス (スレッドIDやゾンビではない)</summary>
         static bool Alive(int pid)
         {
-            try { return File.ReadAllLines("/proc/" + pid + "/status").Contains("Tgid:\t" + pid); }
+            try
+            {
+                string[] status = File.ReadAllLines("/proc/" + pid + "/status");
+                return status.Contains("Tgid:\t" + pid) && !status.Any(l => l.StartsWith("State:\tZ"));
+            }
             catch (IOException) { return false; }
         }
 
