@@ -8,7 +8,7 @@ using Foundation;
 
 namespace AppKit
 {
-    public enum NSTextAlignment { Left = 0, Right = 1, Center = 2, Justified = 3, Natural = 4 }
+    public enum NSTextAlignment { Left = 0 }
 
     public enum NSModalResponse { OK = 1, Cancel = 0 }
 

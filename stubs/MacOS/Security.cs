@@ -13,7 +13,6 @@ namespace Security
     {
         Success = 0,
         Denied = -60005,
-        Canceled = -60006,
     }
 
     public class Authorization : NSObject
