@@ -24,16 +24,19 @@ namespace Foundation
 
     public class NSData : NSObject
     {
-        internal byte[] Bytes;
-        internal NSData(byte[] bytes) { Bytes = bytes; }
-        public nuint Length => (nuint)Bytes.Length;
+        readonly byte[] bytes;
+        internal NSData(byte[] bytes) { this.bytes = bytes; }
+        internal virtual byte[] Bytes => bytes;
+        public virtual nuint Length => (nuint)bytes.Length;
     }
 
     public class NSMutableData : NSData
     {
         readonly MemoryStream stream = new MemoryStream();
-        public NSMutableData() : base(Array.Empty<byte>()) { }
-        public void AppendData(NSData data) { stream.Write(data.Bytes); Bytes = stream.ToArray(); }
+        public NSMutableData() : base(null) { }
+        internal override byte[] Bytes => stream.ToArray();
+        public override nuint Length => (nuint)stream.Length;
+        public void AppendData(NSData data) => stream.Write(data.Bytes);
         public bool Save(string file, bool auxiliaryFile)
         {
             File.WriteAllBytes(file, Bytes);
