@@ -436,9 +436,26 @@ namespace mapUpdate
         public static bool binaryCompare(string pFile1, string pFile2)
         {
             writeLog(ErrorLevel.Level3, "バイナリ比較:" + pFile1 + "," + pFile2);
-            byte[] b1 = File.ReadAllBytes(pFile1);
-            byte[] b2 = File.ReadAllBytes(pFile2);
-            return ((ReadOnlySpan<byte>)b1).SequenceEqual(b2);
+            using (FileStream f1 = File.OpenRead(pFile1), f2 = File.OpenRead(pFile2))
+            {
+                if (f1.Length != f2.Length)
+                {
+                    return false;
+                }
+                //大容量ファイルのため分割して比較する
+                byte[] b1 = new byte[65536];
+                byte[] b2 = new byte[65536];
+                int size;
+                while ((size = f1.Read(b1, 0, b1.Length)) > 0)
+                {
+                    f2.ReadExactly(b2, 0, size);
+                    if (!b1.AsSpan(0, size).SequenceEqual(b2.AsSpan(0, size)))
+                    {
+                        return false;
+                    }
+                }
+                return true;
+            }
         }
 
         /// <summary>
