@@ -260,8 +260,11 @@ namespace MapUpdate.Tests
             env.StartServer();
             env.Run("wait 有り");
             BrokenDuringWrite(env);
+            int max = Directory.GetFiles(env.TempCidDir + "/" + Newest + "/" + Old).Length + 1;
             string screen = env.Run("wait [I003]", "click btnNo", "wait 014", "wait 有り");
             Assert.Contains("[lblRestorationComp] 完了", screen);
+            Assert.Contains($"[lblRestorationFileNum] {max}/{max}", screen);
+            Assert.DoesNotContain($"{max + 1}/{max}", screen);
             Assert.Equal(File.ReadAllBytes(env.Data + "/" + Old + "/MAPDATA.KWI"), File.ReadAllBytes(env.Navi + "/MAPDATA.KWI"));
             Assert.False(Directory.Exists(env.TempCidDir));
             Assert.DoesNotContain(mapUpdate.common.MD5(env.Cid), File.ReadAllText(env.AppData + "/progress.inc"));

@@ -368,9 +368,10 @@ namespace mapUpdate
 							}
 						}
 					}
+					int count = i + 1;
 					this.BeginInvokeOnMainThread(delegate {
 						//地図データ復元進捗バーの進捗状態を修正する
-						this.setRestorationProgressValue(i + 1);
+						this.setRestorationProgressValue(count);
 					});
 				}
 				return true;
