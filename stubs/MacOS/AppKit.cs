@@ -280,7 +280,8 @@ namespace AppKit
 
         internal static void Register()
         {
-            Directory.CreateDirectory(dir);
+            // 一時フォルダと同じく全ユーザーが書き込めるようにする (1777: 消せるのは自分のものだけ)
+            if (!Directory.Exists(dir)) Directory.CreateDirectory(dir).UnixFileMode = (UnixFileMode)Convert.ToInt32("1777", 8);
             File.WriteAllText(Mine, NSBundle.MainBundle.BundleIdentifier);
         }
 
