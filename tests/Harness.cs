@@ -167,7 +167,8 @@ namespace MapUpdate.Tests
                 p.Kill(true);
                 Assert.Fail("did not end\n" + Output);
             }
-            p.WaitForExit();
+            // 落ちたツールの残した子プロセス (caffeinate) が出力を開いたままでも待ち続けない
+            Assert.True(Task.Run(() => p.WaitForExit()).Wait(30000), "output not closed\n" + Output);
             return Output;
         }
     }

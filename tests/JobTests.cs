@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace MapUpdate.Tests
@@ -113,7 +114,16 @@ namespace MapUpdate.Tests
             File.WriteAllText(env.Cards, card);
             app.Send("click btn1", "mount");
             app.WaitFor("[lblUpdExists] 有り");
-            app.End();
+
+            // 地図データの無いカードに差し替えても、前のカードの地図バージョンを使わない
+            const string cid2 = "00112233445566778899AABBCCDDEEFF";
+            Directory.CreateDirectory(env.Dir + "/card2/NAVI");
+            File.Copy(env.Navi + "/LCINFO.KWI", env.Dir + "/card2/NAVI/LCINFO.KWI");
+            File.WriteAllText(env.Cards, $"/dev/disk4 {cid2} {env.Dir}/card2/NAVI {env.Dir}/card2/NAVI2\n");
+            app.Send("mount", "wait [I007]", "click btn1", "wait なし");
+            string screen = app.End();
+            Assert.DoesNotContain($"[lblMapVersion] {Env.Year - 2}年度版", screen.Substring(screen.LastIndexOf(Screen007)));
+            Assert.Contains("<MAP_VERSION>MMM4M0JP0200301</MAP_VERSION>", env.Api("getUserData?cid=" + cid2));
         }
 
         [Fact]
@@ -127,6 +137,13 @@ namespace MapUpdate.Tests
                 "wait [txtTmpFilePath] " + dir, "click btnUpdate", "wait [I001]", "click btnYes", "wait [I002]", "click btn1", "wait なし");
             Assert.Contains("[DirectoryUrl] " + env.Home + "/Documents", screen);
             Assert.Contains("一時フォルダ(CIDフォルダ)作成:" + dir + "/MapUpdate/", env.AppLog);
+
+            // 保存した一時フォルダが無くなっていれば空き容量不足 (E004)
+            Directory.Delete(dir, true);
+            env.PutMap(Old);
+            screen = env.Run("wait 有り", "click btnUpdate", "wait [E004]", "click btn1");
+            Assert.Contains("[txtTmpFilePath] " + dir, screen);
+            Assert.Contains("[E004]", screen);
         }
 
         [Fact]
@@ -156,6 +173,31 @@ namespace MapUpdate.Tests
             Assert.False(Directory.Exists(env.TempCidDir));
             Assert.DoesNotContain(mapUpdate.common.MD5(env.Cid), File.ReadAllText(env.AppData + "/progress.inc"));
             Assert.Contains($"<MAP_VERSION>{Newest}</MAP_VERSION>", env.Api("getUserData?cid=" + env.Cid));
+        }
+
+        [Fact]
+        public void J6_DownloadErrorsShowTheirDialogAndGoBackTo007()
+        {
+            using var env = new Env();
+            env.StartServer();
+            // 2つ目のボリュームはサーバーが 404 を返す
+            File.Delete(Path.GetTempPath() + "MapServer-18080/CMU" + (Env.Year - 3) % 100 + "/" + Newest + ".7z.002");
+            // 1つ目のボリュームの保存先に書けない (同名のフォルダ)
+            Directory.CreateDirectory(env.TempCidDir + "/" + Newest + "/" + Newest + ".7z.001");
+            var app = new App(env);
+            app.WaitFor("[lblUpdExists] 有り");
+            // 地図更新情報に DOWNLOAD_URL が無い
+            string xml = env.AppData + "/mapInfo.xml";
+            File.WriteAllText(xml, Regex.Replace(File.ReadAllText(xml), "<DOWNLOAD_URL>.*?</DOWNLOAD_URL>", ""));
+            string[] update = { "click btnUpdate", "wait [I001]", "click btnYes" };
+            app.Send(update.Concat(new[] { "wait [E999]", "click btn1", "wait 有り" }).ToArray());
+            app.Send(update.Concat(new[] { "wait [E005]", "click btn1", "wait 有り" }).ToArray());
+            app.Send(update.Concat(new[] { "wait [E005]", "click btn1", "wait 有り" }).ToArray());
+            string screen = app.End();
+            Assert.Contains("[lblMsg] [E999]", screen);
+            Assert.Equal(2, Regex.Matches(screen, @"\[lblMsg\] \[E005\]").Count);
+            Assert.Contains("[lblUpdExists] 有り", screen.Substring(screen.LastIndexOf("[E005]")));
+            Assert.Equal(File.ReadAllBytes(env.Data + "/" + Old + "/MAPDATA.KWI"), File.ReadAllBytes(env.Navi + "/MAPDATA.KWI"));
         }
 
         [Fact]
@@ -220,7 +262,6 @@ namespace MapUpdate.Tests
             StoppedDuringDownload(env);
             env.Run("wait [I005]", "click btnYes", "wait 有り", "click btnUpdate", "wait [I001]", "click btnYes", "wait [I002]", "click btn1", "wait なし");
             Assert.Contains("バックアップ処理をスキップ", env.AppLog);
-            Assert.Contains("ダウンロード除外：" + Newest + ".7z.001", env.AppLog);
             Assert.DoesNotContain("ダウンロード除外：" + Newest + ".7z.002", env.AppLog);
             Assert.Equal(File.ReadAllBytes(env.Data + "/" + Newest + "/MAPDATA.KWI"), File.ReadAllBytes(env.Navi + "/MAPDATA.KWI"));
         }

@@ -169,7 +169,8 @@ namespace mapUpdate
 
             if (intStatusCode != 200)
             {
-                // 正常応答以外は異常として完了通知
+                // 正常応答以外は通信を中止し、異常として完了通知
+                connection.Cancel();
                 string strMsg = string.Format("ネットワーク異常を検知しました。ステータスコード:{0}", intStatusCode);
                 Exception exStatus = new Exception(strMsg);
                 this.compArgs = new AsyncCompletedEventArgs(exStatus, false, null);
@@ -215,14 +216,16 @@ namespace mapUpdate
             {
                 // サーバから受信したHTTPレスポンスデータ NSData を受け取る
                 // データはメソッド中のみで有効になる
+                Exception exSave = null;
                 if (this.responsData.Length > 0)
                 {
-                    this.responsData.Save(this.destPath, true);
+                    if (!this.responsData.Save(this.destPath, true))
+                        exSave = new Exception("ダウンロードデータの保存に失敗しました。" + this.destPath);
                 }
                 closeProc();
 
-                // すべてのダウンロード完了
-                this.compArgs = new AsyncCompletedEventArgs(null, false, null);
+                // すべてのダウンロード完了 (保存失敗は異常として完了通知)
+                this.compArgs = new AsyncCompletedEventArgs(exSave, false, null);
                 this.dlCompleted(this, this.urlCmn, this.cmuName, this.destPath, this.downloadFileName, this.compArgs);
             }
         }     

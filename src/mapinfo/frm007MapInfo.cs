@@ -577,6 +577,7 @@ namespace mapUpdate
 
 			#region cmuバージョンリスト、現行cmuバージョン取得
 			currentCmuVersion = "";
+			currentMapVersionYear = "";
 
 			lstCmuVersion = getCmuVersionList(currentMapVersion, ref currentCmuVersion, ref currentMapVersionYear);
 			#endregion
@@ -1600,6 +1601,7 @@ namespace mapUpdate
                 else
 				{
 					common.writeLog(common.ErrorLevel.Level3, "AllData.KWIファイルなし" + strAlldata);
+					pMapVersion = "";
 				}
 				#region Vin取得
 				common.writeLog(common.ErrorLevel.Level3, "Vin確認");
@@ -1776,8 +1778,8 @@ namespace mapUpdate
 			NSError error;
 			NSFileSystemAttributes attributes = NSFileManager.DefaultManager.GetFileSystemAttributes(pTempDir, out error);
 
-			// バイト情報から空きサイズを返す
-			long freeSpace = (long)attributes.FreeSize;
+			// バイト情報から空きサイズを返す (取得できないフォルダは空き容量0)
+			long freeSpace = attributes == null ? 0 : (long)attributes.FreeSize;
 			float freeFileSize = (float)ToRoundUp((double)freeSpace / Math.Pow(2, 30), 1);
 			common.writeLog(common.ErrorLevel.Level3, "一時ファイル空き容量:" + freeFileSize + "(GB)");
 

@@ -37,10 +37,11 @@ namespace Foundation
         internal override byte[] Bytes => stream.ToArray();
         public override nuint Length => (nuint)stream.Length;
         public void AppendData(NSData data) => stream.Write(data.Bytes);
+        /// <summary>macOS と同じく、書けなければ例外でなく false</summary>
         public bool Save(string file, bool auxiliaryFile)
         {
-            File.WriteAllBytes(file, Bytes);
-            return true;
+            try { File.WriteAllBytes(file, Bytes); return true; }
+            catch (Exception) { return false; }
         }
     }
 
@@ -259,8 +260,8 @@ namespace Foundation
         public NSFileSystemAttributes GetFileSystemAttributes(string path, out NSError error)
         {
             var attr = new NSFileSystemAttributes();
-            Try(() => attr.FreeSize = (ulong)new DriveInfo(path).AvailableFreeSpace, out error);
-            return attr;
+            // macOS と同じく、取得できなければ null (error に理由)
+            return Try(() => attr.FreeSize = (ulong)new DriveInfo(path).AvailableFreeSpace, out error) ? attr : null;
         }
     }
 

@@ -962,6 +962,7 @@ namespace mapUpdate
                     BeginInvokeOnMainThread(() =>
                     {
                         showErrDlg(errCD);
+                        screenBack();
                     });
                     canceled = true;
                     return;
@@ -975,6 +976,10 @@ namespace mapUpdate
                 {
                     //ダウンロード異常（ダイアログ表示済み）
                     canceled = true;
+                    BeginInvokeOnMainThread(() =>
+                    {
+                        screenBack();
+                    });
                 }
             }
             catch (Exception ex)
@@ -986,6 +991,7 @@ namespace mapUpdate
                 BeginInvokeOnMainThread(() =>
                 {
                     showErrDlg("E999");
+                    screenBack();
                 });
             }
         }
