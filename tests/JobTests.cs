@@ -9,6 +9,8 @@ namespace MapUpdate.Tests
     {
         const string Screen007 = "==== 地図更新ツール(v3.0.0) 007 ====";
         static readonly string Old = Env.Version(Env.Year - 2), Newest = Env.Version(Env.Year);
+        // 代替サーバーが作ったボリュームのフォルダ
+        static readonly string Pack = Path.GetTempPath() + "MapServer-18080/CMU" + (Env.Year - 3) % 100 + "/";
 
         [Fact]
         public void J1_StartReachesMapInfoAndASecondStartEndsAtOnce()
@@ -181,7 +183,7 @@ namespace MapUpdate.Tests
             using var env = new Env();
             env.StartServer();
             // 2つ目のボリュームはサーバーが 404 を返す
-            File.Delete(Path.GetTempPath() + "MapServer-18080/CMU" + (Env.Year - 3) % 100 + "/" + Newest + ".7z.002");
+            File.Delete(Pack + Newest + ".7z.002");
             // 1つ目のボリュームの保存先に書けない (同名のフォルダ)
             Directory.CreateDirectory(env.TempCidDir + "/" + Newest + "/" + Newest + ".7z.001");
             var app = new App(env);
@@ -242,9 +244,8 @@ namespace MapUpdate.Tests
         /// <summary>ダウンロード中に止まった状態 (進捗 "1-1"、2つ目までのボリューム) を作る</summary>
         static void StoppedDuringDownload(Env env)
         {
-            string pack = Path.GetTempPath() + "MapServer-18080/CMU" + (Env.Year - 3) % 100 + "/";
             Directory.CreateDirectory(env.TempCidDir + "/" + Newest);
-            foreach (string n in new[] { ".7z.001", ".7z.002" }) File.Copy(pack + Newest + n, env.TempCidDir + "/" + Newest + "/" + Newest + n);
+            foreach (string n in new[] { ".7z.001", ".7z.002" }) File.Copy(Pack + Newest + n, env.TempCidDir + "/" + Newest + "/" + Newest + n);
             Directory.CreateDirectory(env.AppData);
             File.WriteAllText(env.AppData + "/progress.inc", mapUpdate.common.MD5(env.Cid) + ",1-1," + env.Home + "/Documents\n");
         }
@@ -262,6 +263,7 @@ namespace MapUpdate.Tests
             StoppedDuringDownload(env);
             env.Run("wait [I005]", "click btnYes", "wait 有り", "click btnUpdate", "wait [I001]", "click btnYes", "wait [I002]", "click btn1", "wait なし");
             Assert.Contains("バックアップ処理をスキップ", env.AppLog);
+            Assert.Contains("ダウンロード除外：" + Newest + ".7z.001", env.AppLog);
             Assert.DoesNotContain("ダウンロード除外：" + Newest + ".7z.002", env.AppLog);
             Assert.Equal(File.ReadAllBytes(env.Data + "/" + Newest + "/MAPDATA.KWI"), File.ReadAllBytes(env.Navi + "/MAPDATA.KWI"));
         }
