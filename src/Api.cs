@@ -76,7 +76,7 @@ namespace mapUpdate
         }
 
 
-        #region Usre information struct
+        #region User information struct
         /// <summary>
         /// ユーザ情報構造体
         /// </summary>
@@ -577,12 +577,12 @@ namespace mapUpdate
                 string work = driveName + s;
                 string st = string.Format(@"diskutil info '{0}'", work.Replace("'", "'\\''"));
 
-                string[] lunch_args = { "-c", st };
+                string[] launch_args = { "-c", st };
 
                 NSPipe pipe = new NSPipe();
                 NSTask task = new NSTask();
                 task.LaunchPath = app;
-                task.Arguments = lunch_args;
+                task.Arguments = launch_args;
                 task.StandardOutput = pipe;
                 task.Launch();
                 // diskutilコマンドの完了待ち
@@ -633,12 +633,12 @@ namespace mapUpdate
                 string work = driveName + s;
                 string st = string.Format(@"diskutil info '{0}' | grep 'Mount Point'", work.Replace("'", "'\\''"));
 
-                string[] lunch_args = { "-c", st };
+                string[] launch_args = { "-c", st };
 
                 NSPipe pipe = new NSPipe();
                 NSTask task = new NSTask();
                 task.LaunchPath = app;
-                task.Arguments = lunch_args;
+                task.Arguments = launch_args;
                 task.StandardOutput = pipe;
                 task.Launch();
                 // diskutilコマンドの完了待ち

@@ -116,7 +116,7 @@ namespace mapUpdate
             string errCode = "0";
             System.OperatingSystem os = Environment.OSVersion;
             common.OsVersionMajor = os.Version.Major;
-            common.OsVersionMiner = os.Version.Minor;
+            common.OsVersionMinor = os.Version.Minor;
             if (os.Platform == System.PlatformID.Unix)
             {
                 if (os.Version.Major < 16)

@@ -70,7 +70,7 @@ namespace mapUpdate
         public static int OsVersionMajor = 0;
 
         /// <summary>OSマイナーバージョン</summary>
-        public static int OsVersionMiner = 0;
+        public static int OsVersionMinor = 0;
 
         /// <summary>接続サーバーステージ</summary>
         public static string TMISTAGE = "";
@@ -411,7 +411,7 @@ namespace mapUpdate
         /// </summary>
         /// <param name="pPartition">パーティション(/dev/diskNs1)</param>
         /// <returns>true:成功</returns>
-        public static bool foramtDrive(string pPartition)
+        public static bool formatDrive(string pPartition)
         {
             string volName = Path.GetFileName(SdDrive.firstDriver);
             writeLog(ErrorLevel.Level3, "フォーマット:" + pPartition + ",ボリューム名:" + volName);

@@ -481,8 +481,8 @@ namespace mapUpdate
 			{
 				//地図バージョン取得
 				//SD内から
-				bool sd_exitsVin = false;
-				if (!getSDInfo(ref currentMapVersion, ref sd_exitsVin))
+				bool sd_existsVin = false;
+				if (!getSDInfo(ref currentMapVersion, ref sd_existsVin))
 				{
 					return;
 				}
@@ -531,7 +531,7 @@ namespace mapUpdate
 				{
 					//サーバに登録なし
 					//ユーザ情報取得失敗した場合のみ
-					if (!registUserInfo(sd_exitsVin, currentMapVersion, ref userInfo))
+					if (!registUserInfo(sd_existsVin, currentMapVersion, ref userInfo))
 					{
 						return ;
 					}
@@ -606,7 +606,7 @@ namespace mapUpdate
 			}
 			updateMapVersion = getUpdateMapVersion(selectedCmuDisp, currentMapVersionYear, updateLimitYear, ref updateMapVersionYear);
 
-			if(!deleteOhterMapVersionData(updateMapVersion, common.SdDrive.strCid))
+			if(!deleteOtherMapVersionData(updateMapVersion, common.SdDrive.strCid))
 			{
 				return ;
 			}
@@ -677,16 +677,16 @@ namespace mapUpdate
 		/// <returns></returns>
 		private common._progState confProgState()
 		{
-			string progMapVersion = "";
+			string strProgState = "";
 			string tempDir = "";
-			common._progState progState = common.getProgState(ref progMapVersion, ref tempDir);
+			common._progState progState = common.getProgState(ref strProgState, ref tempDir);
 			
 			if (isFirstCall)
 			{
 				//初回の呼び出しフラグ
 				isFirstCall = false;
 
-				if (progMapVersion.Length > 0) 
+				if (strProgState.Length > 0) 
 				{
 					string tempCidDir = getTempCidDir(tempDir);
 
@@ -910,14 +910,14 @@ namespace mapUpdate
                 XmlDocument xmlDoc = new XmlDocument();
 
                 xmlDoc.Load(common.FILE_PATH_MAP_INFO);
-                string strRetraction = xmlDoc.DocumentElement.SelectSingleNode("CONSIDER_YEAR").InnerText;
-                int retracYear = int.Parse(strRetraction);
+                string strConsiderYear = xmlDoc.DocumentElement.SelectSingleNode("CONSIDER_YEAR").InnerText;
+                int considerYear = int.Parse(strConsiderYear);
                 int intUpdateLimit = 0;
 
                 if (int.TryParse(updateLimitYear, out intUpdateLimit))
                 {
                     //更新期限年度以上の場合true
-                    if (intUpdateLimit >= retracYear)
+                    if (intUpdateLimit >= considerYear)
                     {
                         ret = true;
                     }
@@ -1023,7 +1023,7 @@ namespace mapUpdate
 		/// 中断した別の地図を削除する
 		/// </summary>
 		/// <returns>成功可否</returns>
-		private bool deleteOhterMapVersionData(string pUpdateVersion, string pCid)
+		private bool deleteOtherMapVersionData(string pUpdateVersion, string pCid)
 		{
 			common.writeLog (common.ErrorLevel.Level3, "別地図バージョンデータ削除");
 
@@ -1031,10 +1031,10 @@ namespace mapUpdate
 			{
 				//一時フォルダ
 				common.writeLog(common.ErrorLevel.Level3, "一時ファイル保存先取得");
-				string strProgMapVersion = "";
+				string strProgState = "";
 				string strTempDir = "";
 
-				common.getProgState (ref strProgMapVersion, ref strTempDir);
+				common.getProgState (ref strProgState, ref strTempDir);
 
 				if (strTempDir == "")
 				{
@@ -1216,9 +1216,9 @@ namespace mapUpdate
 			IsDeviceCheckAvail = false;
 			dlg2ButtonsController dlgConf;
 
-			string progMapVersion = "";
+			string strProgState = "";
 			string strTempDir = "";
-			common._progState progState = common.getProgState(ref progMapVersion, ref strTempDir);
+			common._progState progState = common.getProgState(ref strProgState, ref strTempDir);
 			string strTempCidDir = getTempCidDir(strTempDir);
 
 			string updateMapVersionDir = Path.Combine(strTempCidDir, getUpdateMapVersion());
@@ -1350,9 +1350,9 @@ namespace mapUpdate
 				return;
 			}
 
-			string saveMapVersion = "";
+			string saveState = "";
 			string saveDir = "";
-			common.getProgState(ref saveMapVersion, ref saveDir);
+			common.getProgState(ref saveState, ref saveDir);
 
 			string tempCidDir = getTempCidDir(saveDir);
 
@@ -1362,7 +1362,7 @@ namespace mapUpdate
 				if(!Directory.Exists(saveDir)) 
 				{
 					saveDir = "";
-					saveMapVersion = "";
+					saveState = "";
 					progFile.deleteState(common.SdDrive.strCid);
 				}
 			}
@@ -2215,23 +2215,23 @@ namespace mapUpdate
 				{
 					//SD内のファイル名とサイズの一覧を取得
 					IEnumerable<FileInfo> diFiles = new DirectoryInfo(common.SdDrive.firstDriver).EnumerateFiles();
-					var tamaInfo = new Dictionary<string, long>();
+					var sdFileInfo = new Dictionary<string, long>();
 					foreach (var v in diFiles)
 					{
 						long size = v.Length;
 
-						tamaInfo.Add(Path.GetFileName(v.FullName), size);
+						sdFileInfo.Add(Path.GetFileName(v.FullName), size);
 					}
 
 					//地図更新情報からファイルサイズ情報を取得
-					var localFileInfo = getDicMapFileInfo(mapVersion);
+					var mapFileInfo = getDicMapFileInfo(mapVersion);
 
-					foreach (var v in localFileInfo)
+					foreach (var v in mapFileInfo)
 					{
-						if (tamaInfo.ContainsKey(v.Key))
+						if (sdFileInfo.ContainsKey(v.Key))
 						{
 							//地図データあり、サイズ違いならFalse
-							if (!v.Value.Contains(tamaInfo[v.Key]))
+							if (!v.Value.Contains(sdFileInfo[v.Key]))
 							{
 								common.writeLog(common.ErrorLevel.Level3, "サイズ差異あり：" + v.Key);
 								ret = false;

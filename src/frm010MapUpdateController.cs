@@ -767,10 +767,10 @@ namespace mapUpdate
                 pTotalFileNum = int.Parse(mapNode.SelectSingleNode("MAP_FILE_SPLIT_COUNT").InnerText);
                 common.writeLog(common.ErrorLevel.Level3, "分割数:" + pTotalFileNum.ToString());
 
-                string driver = "";
-                string currentVersion = "";
-                common.getProgState(ref driver, ref currentVersion);
-                pDownloadDir = frmPrev.getTempCidDir(currentVersion) + "/" + frmPrev.getUpdateMapVersion();
+                string state = "";
+                string tempDir = "";
+                common.getProgState(ref state, ref tempDir);
+                pDownloadDir = frmPrev.getTempCidDir(tempDir) + "/" + frmPrev.getUpdateMapVersion();
                 return filenameCommon;
             }
             catch (Exception ex)
@@ -1761,7 +1761,7 @@ namespace mapUpdate
             try
             {
                 common.writeLog(common.ErrorLevel.Level3, "ドライブフォーマット");
-                formatResult = common.foramtDrive(common.SdDrive.deviceName + "s1");
+                formatResult = common.formatDrive(common.SdDrive.deviceName + "s1");
                 if (!formatResult)
                 {
                     throw new Exception();
@@ -2664,9 +2664,9 @@ namespace mapUpdate
                             _binaryTask.Terminate();
                         else
                         {
-                            bool task = _binaryTask != null;
-                            common.writeLog(common.ErrorLevel.Level3, "_binaryTask:" + task);
-                            if (task)
+                            bool existsTask = _binaryTask != null;
+                            common.writeLog(common.ErrorLevel.Level3, "_binaryTask:" + existsTask);
+                            if (existsTask)
                             {
                                 common.writeLog(common.ErrorLevel.Level3, "_binaryTask IsRunning:" + _binaryTask.IsRunning);
                             }
@@ -2704,11 +2704,11 @@ namespace mapUpdate
 
             dlg2ButtonsController dlg2;
             string state = "";
-            string dummy = "";
-            common.getProgState(ref state, ref dummy);
+            string saveDir = "";
+            common.getProgState(ref state, ref saveDir);
 
             //tempフォルダ取得
-            string tempDir = frmPrev.getTempCidDir(dummy);
+            string tempDir = frmPrev.getTempCidDir(saveDir);
 
             //更新ファイルフォルダ
             string dldir = System.IO.Path.Combine(tempDir, frmPrev.getUpdateMapVersion());

@@ -169,7 +169,7 @@ namespace mapUpdate
 			try {
 				// SDドライブフォーマットを行う
 				common.writeLog(common.ErrorLevel.Level3, "ドライブフォーマット");
-				result = common.foramtDrive(common.SdDrive.deviceName + "s1");
+				result = common.formatDrive(common.SdDrive.deviceName + "s1");
 				if (!result)
 				{
 					throw new Exception();
