@@ -57,8 +57,7 @@ namespace mapUpdate
                 {
                     toolVersion = doc.DocumentElement.SelectSingleNode("TOOLS/FOR_MAC_USER/VERSION").InnerText;
                     common.writeLog(common.ErrorLevel.Level3, "LatestVer:" + toolVersion);
-                    var sumStr = doc.DocumentElement.SelectSingleNode("SUM").InnerText;
-                    common.sum = sumStr;
+                    common.sum = doc.DocumentElement.SelectSingleNode("SUM").InnerText;
                 }
                 return resultCD;
             }
@@ -135,7 +134,6 @@ namespace mapUpdate
                     userInfo.updateLimit = doc.DocumentElement.SelectSingleNode("UPDATE_LIMIT").InnerText;
                     common.writeLog(common.ErrorLevel.Level3, "初期登録年度:" + userInfo.firstRegistYear + ",現地図バージョン:" + userInfo.mapVersion + ",更新期限:" + userInfo.updateLimit);
 
-                    var code = doc.DocumentElement.SelectSingleNode("CODE").InnerText;
                     var resultCid = doc.DocumentElement.SelectSingleNode("CID").InnerText;
                     var hash = doc.DocumentElement.SelectSingleNode("HASH").InnerText;
 
@@ -230,7 +228,6 @@ namespace mapUpdate
                     userInfo.updateLimit = doc.DocumentElement.SelectSingleNode("UPDATE_LIMIT").InnerText;
                     common.writeLog(common.ErrorLevel.Level3, "初期登録年度:" + userInfo.firstRegistYear + ",現地図バージョン:" + userInfo.mapVersion + ",更新期限:" + userInfo.updateLimit);
 
-                    var code = doc.DocumentElement.SelectSingleNode("CODE").InnerText;
                     var resultCid = doc.DocumentElement.SelectSingleNode("CID").InnerText;
                     var hash = doc.DocumentElement.SelectSingleNode("HASH").InnerText;
 

@@ -110,8 +110,7 @@ namespace mapUpdate
                     common.ex = null;
                     this.connection = new NSUrlConnection(this.webReq, this);
 
-                    object w = this.connection;
-                    if (w != null)
+                    if (this.connection != null)
                     {
                         break;
                     }

@@ -123,7 +123,7 @@ namespace mapUpdate
         void btn1Click(NSObject sender)
         {
             common.writeLog(common.ErrorLevel.Level3, "ボタン1押下");
-            NSApplication.SharedApplication.StopModalWithCode((nint)1);
+            NSApplication.SharedApplication.StopModalWithCode(1);
         }
 
         void ReleaseDesignerOutlets()

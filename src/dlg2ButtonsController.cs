@@ -24,7 +24,7 @@ namespace mapUpdate
         {
             get
             {
-                return (nint)1;
+                return 1;
             }
         }
 
@@ -33,7 +33,7 @@ namespace mapUpdate
         {
             get
             {
-                return (nint)2;
+                return 2;
             }
         }
 

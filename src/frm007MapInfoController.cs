@@ -490,12 +490,12 @@ namespace mapUpdate
 				Api._userInfo userInfo = new Api._userInfo();
 
 				//サーバから
-				string ret_2 = getUserInfo(ref userInfo);
+				string retUserInfo = getUserInfo(ref userInfo);
 
 				common.writeLog(common.ErrorLevel.Level3, "currentMapVersion :" + currentMapVersion);
 				common.writeLog(common.ErrorLevel.Level3, "userInfo.mapVersion :" + userInfo.mapVersion);
 
-				if (ret_2 != "0" && ret_2 != "E001-001")
+				if (retUserInfo != "0" && retUserInfo != messages.RESPONSE_NO_DATA)
 				{
 					return ;
 
@@ -527,7 +527,7 @@ namespace mapUpdate
 					}
 				}
 
-				if (ret_2 != "0")
+				if (retUserInfo != "0")
 				{
 					//サーバに登録なし
 					//ユーザ情報取得失敗した場合のみ
@@ -646,7 +646,7 @@ namespace mapUpdate
 		{
 			string ret = Api.GetUserInfo(common.SdDrive.strCid, ref pUserInfo);
 
-			if (ret != "0" && ret != "E001-001")
+			if (ret != "0" && ret != messages.RESPONSE_NO_DATA)
 			{
 				common.serverErrorProc(ret, "007", false);
 			}
@@ -657,7 +657,7 @@ namespace mapUpdate
 		{
 			string res = "";
 			int vin = 0;
-			bool result = getSDVinInfo(ref vin);
+			getSDVinInfo(ref vin);
 
 			
 			res = Api.RegistUserInfo(common.SdDrive.strCid, vin, pMapVersion, ref pUserInfo);
@@ -1547,7 +1547,6 @@ namespace mapUpdate
 			{
 				common.writeLog(common.ErrorLevel.Level3, "Vin確認");
 
-				byte[] buffer = new byte[4096];
 				string strLcinfo = common.SdDrive.firstDriver + "/LCINFO.KWI";
 				if(!File.Exists(strLcinfo))
 				{
@@ -1731,13 +1730,13 @@ namespace mapUpdate
 			long compressMapSize;
 			if (!getMapSize(out latestMapSize, out compressMapSize))return false;
 
-			pDownloadFileSize = (float)ToRoundUp((double)latestMapSize / Math.Pow(2, 30), 1);
+			pDownloadFileSize = (float)ToRoundUp(latestMapSize / Math.Pow(2, 30), 1);
 			common.writeLog(common.ErrorLevel.Level3, "ダウンロード地図サイズ:" + pDownloadFileSize + "(GB)");
 
 			//バックアップ地図データサイズ
 			DirectoryInfo dif = new DirectoryInfo(common.SdDrive.firstDriver);
 			long size_backup = GetDirectorySize(dif);
-			float backupFileSize = (float)ToRoundUp((double)size_backup / Math.Pow(2, 30), 1);
+			float backupFileSize = (float)ToRoundUp(size_backup / Math.Pow(2, 30), 1);
 			common.writeLog(common.ErrorLevel.Level3, "バックアップ地図サイズ:" + backupFileSize + "(GB)");
 			
 			//掛け率取得
@@ -1762,17 +1761,17 @@ namespace mapUpdate
 					tempSize += GetDirectorySize(dirUseMap);
 				}
 				
-				float tempFileSize = (float)ToRoundUp((double)tempSize / Math.Pow(2, 30), 1);
+				float tempFileSize = (float)ToRoundUp(tempSize / Math.Pow(2, 30), 1);
 				common.writeLog(common.ErrorLevel.Level3, "一時ファイルサイズ:" + tempFileSize + "(GB)");
 
-				size = (long)(size - tempSize);
+				size = size - tempSize;
 			}
 			else 
 			{
 				common.writeLog(common.ErrorLevel.Level3, "一時フォルダ無し(新地図データ)");
 			}
 
-			float needSize = (float)ToRoundUp((double)size / Math.Pow(2, 30), 1);
+			float needSize = (float)ToRoundUp(size / Math.Pow(2, 30), 1);
 			common.writeLog(common.ErrorLevel.Level3, "必要空き容量:" + needSize + "(GB)");
 
 			NSError error;
@@ -1780,13 +1779,13 @@ namespace mapUpdate
 
 			// バイト情報から空きサイズを返す (取得できないフォルダは空き容量0)
 			long freeSpace = attributes == null ? 0 : (long)attributes.FreeSize;
-			float freeFileSize = (float)ToRoundUp((double)freeSpace / Math.Pow(2, 30), 1);
+			float freeFileSize = (float)ToRoundUp(freeSpace / Math.Pow(2, 30), 1);
 			common.writeLog(common.ErrorLevel.Level3, "一時ファイル空き容量:" + freeFileSize + "(GB)");
 
 
 			if (freeSpace < size)
 			{
-				string szNeed = ToRoundUp((double)size / Math.Pow(2, 30), 1).ToString();
+				string szNeed = ToRoundUp(size / Math.Pow(2, 30), 1).ToString();
 				string strArg = messages.getMsg("E004").Replace("%1", szNeed);
 				dlg1ButtonsController dlg = new dlg1ButtonsController(strArg, "017");
 				NSApplication.SharedApplication.RunModalForWindow(dlg.Window);
@@ -1920,7 +1919,7 @@ namespace mapUpdate
 			if (result == (int)NSModalResponse.OK)
 			{
 				float downloadFileSize = 0F;
-				if ((int)common.SDState == 0 || ckFreeSpace(panel.Filename, ref downloadFileSize))
+				if (common.SDState == common.eSdState.PreInsert || ckFreeSpace(panel.Filename, ref downloadFileSize))
 				{
 					txtTmpFilePath.StringValue = panel.Filename;
 				}
@@ -2169,7 +2168,7 @@ namespace mapUpdate
 							if (ret) 
 							{
 								common.writeLog(common.ErrorLevel.Level3, "Filename:" + filename + "\tALTERNATE_SIZE:" + altsize.ToString());
-								sizes.Add((long)altsize);
+								sizes.Add(altsize);
 							}
 						}
 					}

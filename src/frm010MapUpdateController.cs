@@ -262,7 +262,7 @@ namespace mapUpdate
                     return;
                 }
 
-                //更新済み態范囲で0％表示する
+                //更新済み範囲で0％表示する
                 if (!(updateBackupProgress(pTotalFileNum - pBackFilenames.Count, pTotalFileNum)))
                 {
                     //処理で異常発生（ダイアログ表示済み）
@@ -1688,7 +1688,7 @@ namespace mapUpdate
             prgMapUpd.DoubleValue = pValue;
 
             prgMapUpd.Hidden = false;
-            lblMapUpd.StringValue = ">地図データ更新：";
+            lblMapUpd.StringValue = ">" + LBL_UPDATE;
             lblMapUpdFileNum.StringValue = pValue.ToString("0") + "/" + pMaxValue.ToString("0");
             lblMapUpdFileNum.Hidden = false;
         }
@@ -2123,7 +2123,7 @@ namespace mapUpdate
             prgMapVerify.DoubleValue = pValue;
 
             prgMapVerify.Hidden = false;
-            lblMapVerify.StringValue = ">地図データ検証：";
+            lblMapVerify.StringValue = ">" + LBL_VERIFY;
             lblMapVerifyFileNum.StringValue = pValue.ToString("0") + "/" + pMaxValue.ToString("0");
             lblMapVerifyFileNum.Hidden = false;
         }
@@ -2502,7 +2502,6 @@ namespace mapUpdate
         /// </summary>
         private void mainGetFileMD5Hash(string pFilename)
         {
-            fileHash = string.Empty;
             fileHash = getFileMD5Hash(pFilename);
         }
 

@@ -348,13 +348,13 @@ namespace mapUpdate
 						common.writeLog(common.ErrorLevel.Level3, "データ復元終了:" + files[i]);
 
 						//復元したものの検証を行う
-						//復元したデータをベータコンペアで比較する
+						//復元したデータをバイナリコンペアで比較する
 						if (common.binaryCompare(files[i], restoreFilePath)) {
-							//ベータコンペア結果一致
+							//バイナリコンペア結果一致
 							common.writeLog(common.ErrorLevel.Level3, "整合性OK");
 							break;
 						} else {
-							//ベータコンペア結果不一致
+							//バイナリコンペア結果不一致
 							common.writeLog(common.ErrorLevel.Level3, "整合性NG");
 							//リトライは３回まで行う
 							if (retry == 3) {

@@ -136,8 +136,8 @@ namespace mapUpdate
                 //普通は複数存在しないとは思うが同じキーで登録されると重複になる処理がある
                 deleteState(pCid);
 
-                // ④読み込んだIDをMD5変換
-                // ⑤MD5してながら進捗状況ファイルに追記モードで書き込む
+                // 読み込んだIDをMD5変換
+                // MD5してながら進捗状況ファイルに追記モードで書き込む
                 using (StreamWriter sw = new StreamWriter(common.FILE_PATH_PROG_MNG, true, Encoding.UTF8))
                 {
                     sw.WriteLine(common.MD5(pCid) + "," + pProgress + "," + pTempPath);
