@@ -13,7 +13,7 @@ namespace MapUpdate.Tests
         static readonly string Pack = Path.GetTempPath() + "MapServer-18080/CMU" + (Env.Year - 3) % 100 + "/";
 
         [Fact]
-        public void J1_StartReachesMapInfoAndASecondStartEndsAtOnce()
+        public void StartReachesMapInfoAndASecondStartEndsAtOnce()
         {
             using var env = new Env();
             env.StartServer();
@@ -28,7 +28,7 @@ namespace MapUpdate.Tests
         }
 
         [Fact]
-        public void J1_WithoutDarwinShowsE015AndEnds()
+        public void WithoutDarwinShowsE015AndEnds()
         {
             using var env = new Env();
             env.StartServer();
@@ -38,7 +38,7 @@ namespace MapUpdate.Tests
         }
 
         [Fact]
-        public void J1_WithoutServerShowsE001AndEnds()
+        public void WithoutServerShowsE001AndEnds()
         {
             using var env = new Env();
             var app = new App(env, direct: true);
@@ -49,7 +49,7 @@ namespace MapUpdate.Tests
         }
 
         [Fact]
-        public void J2_NewToolVersionShowsBothVersionsAndEnds()
+        public void NewToolVersionShowsBothVersionsAndEnds()
         {
             using var env = new Env();
             env.StartServer("--latest", "3.1.0");
@@ -63,7 +63,7 @@ namespace MapUpdate.Tests
         }
 
         [Fact]
-        public void J3_CardInformationRegistersThenGetsTheUser()
+        public void CardInformationRegistersThenGetsTheUser()
         {
             using var env = new Env();
             env.StartServer();
@@ -82,7 +82,7 @@ namespace MapUpdate.Tests
         }
 
         [Fact]
-        public void J3_CardWithAFileOfTheWrongSizeShowsI007()
+        public void CardWithAFileOfTheWrongSizeShowsI007()
         {
             using var env = new Env();
             env.StartServer();
@@ -92,7 +92,7 @@ namespace MapUpdate.Tests
         }
 
         [Fact]
-        public void J3_NoCardTwoCardsAndTheirRechecks()
+        public void NoCardTwoCardsAndTheirRechecks()
         {
             using var env = new Env();
             env.StartServer();
@@ -129,7 +129,7 @@ namespace MapUpdate.Tests
         }
 
         [Fact]
-        public void J4_ChosenTemporaryFolderIsShownAndUsed()
+        public void ChosenTemporaryFolderIsShownAndUsed()
         {
             using var env = new Env();
             env.StartServer();
@@ -149,7 +149,7 @@ namespace MapUpdate.Tests
         }
 
         [Fact]
-        public void J5_HelpLinksOpenTheirAddresses()
+        public void HelpLinksOpenTheirAddresses()
         {
             using var env = new Env();
             env.StartServer();
@@ -159,7 +159,7 @@ namespace MapUpdate.Tests
         }
 
         [Fact]
-        public void J6_UpdateWritesTheNewestMap()
+        public void UpdateWritesTheNewestMap()
         {
             using var env = new Env();
             env.StartServer();
@@ -178,7 +178,7 @@ namespace MapUpdate.Tests
         }
 
         [Fact]
-        public void J6_DownloadErrorsShowTheirDialogAndGoBackTo007()
+        public void DownloadErrorsShowTheirDialogAndGoBackTo007()
         {
             using var env = new Env();
             env.StartServer();
@@ -203,7 +203,7 @@ namespace MapUpdate.Tests
         }
 
         [Fact]
-        public void J6_UpdatePeriodOverShowsW005AndNewestShowsW001()
+        public void UpdatePeriodOverShowsW005AndNewestShowsW001()
         {
             using var env = new Env();
             string old = Env.Version(Env.Year - 5);
@@ -224,7 +224,7 @@ namespace MapUpdate.Tests
         }
 
         [Fact]
-        public void J7_CancelDeletesOrKeepsTheDownloadedData()
+        public void CancelDeletesOrKeepsTheDownloadedData()
         {
             using var env = new Env();
             env.StartServer();
@@ -251,7 +251,7 @@ namespace MapUpdate.Tests
         }
 
         [Fact]
-        public void J8_ResumeSkipsWhatWasDownloadedAndNoDeletesIt()
+        public void ResumeSkipsWhatWasDownloadedAndNoDeletesIt()
         {
             using var env = new Env();
             env.StartServer();
@@ -284,7 +284,7 @@ namespace MapUpdate.Tests
         }
 
         [Fact]
-        public void J9_BrokenCardIsWrittenAgain()
+        public void BrokenCardIsWrittenAgain()
         {
             using var env = new Env();
             env.StartServer();
@@ -297,7 +297,7 @@ namespace MapUpdate.Tests
         }
 
         [Fact]
-        public void J10_RestoreCopiesTheBackupBack()
+        public void RestoreCopiesTheBackupBack()
         {
             using var env = new Env();
             env.StartServer();
@@ -314,7 +314,7 @@ namespace MapUpdate.Tests
         }
 
         [Fact]
-        public void J11_MaintenanceShowsScreen018AndEnds()
+        public void MaintenanceShowsScreen018AndEnds()
         {
             using var env = new Env();
             env.StartServer("--maintenance");
@@ -335,7 +335,7 @@ namespace MapUpdate.Tests
         });
 
         [Fact]
-        public void J12_CaffeinateRunsWhileTheToolRuns()
+        public void CaffeinateRunsWhileTheToolRuns()
         {
             using var env = new Env();
             env.StartServer();
@@ -347,7 +347,7 @@ namespace MapUpdate.Tests
         }
 
         [Fact]
-        public void J13_EndDeletesTheCatalogAndEnds()
+        public void EndDeletesTheCatalogAndEnds()
         {
             using var env = new Env();
             env.StartServer();
