@@ -493,7 +493,6 @@ namespace mapUpdate
             var cnt = libRdCIDinfo.scan_ATPCards(libRdCIDinfoBuffer);
             string devs = System.Text.Encoding.ASCII.GetString(libRdCIDinfoBuffer);
             common.writeLog(common.ErrorLevel.Level3, String.Format("sdCardCount:{0} dev:{1}", cnt.ToString(), devs));
-            string[] devArray = devs.Split(';');
 
             // SDカードのドライブ名
             int index = devs.IndexOf(":");
@@ -519,7 +518,7 @@ namespace mapUpdate
                 {
                     // ドライブ文字のチェック
                     List<string> driveNames = new List<string>();
-                    chengeDriveName(sdDrives[i - 1], ref driveNames);
+                    checkDriveName(sdDrives[i - 1], ref driveNames);
 
                     // CIDの長さは空白後の１６文字正解
                     Byte[] temp = new Byte[16];
@@ -562,7 +561,7 @@ namespace mapUpdate
             return ret;
         }
 
-        static private void chengeDriveName(String driveName, ref List<string> drives)
+        static private void checkDriveName(String driveName, ref List<string> drives)
         {
 
             string[] s_argment = { "s1", "s2" }; // 検索対象のパーティション
