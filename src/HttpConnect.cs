@@ -71,6 +71,7 @@ namespace mapUpdate
                 common.writeLog(common.ErrorLevel.Level1, error.LocalizedDescription);
                 common.writeLog(common.ErrorLevel.Level1, error.LocalizedFailureReason);
                 common.writeLog(common.ErrorLevel.Level1, error.LocalizedRecoverySuggestion);
+                errMsg = error.LocalizedDescription;
                 return null;
             }
 

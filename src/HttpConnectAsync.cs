@@ -130,7 +130,7 @@ namespace mapUpdate
                         DateTime dtTo = DateTime.Now;
                         TimeSpan intInterval = dtTo - dtFrom;
 
-                        while (intInterval.Seconds < commonSettings.RetryInterval)
+                        while (intInterval.TotalSeconds < commonSettings.RetryInterval)
                         {
                             if (common.flagAppExit)
                             {

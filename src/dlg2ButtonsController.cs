@@ -97,6 +97,7 @@ namespace mapUpdate
         {
             base.AwakeFromNib();
             lblMsg.StringValue = _pMsg;
+            lblMsg.Alignment = _pAlignment;
             btnYes.Title = _pBtn1Text;
             btnNo.Title = _pBtn2Text;
             btnNo.Hidden = !_isBtn2;

@@ -784,7 +784,7 @@ namespace mapUpdate
 				NSApplication.SharedApplication.RunModalForWindow(dlg.Window);
 				dlg.Close();
 				dlg.Dispose();
-				return new List<string>();
+				return null;
 			}
 			finally
 			{
@@ -1359,7 +1359,7 @@ namespace mapUpdate
 			//進捗ファイルが残っていて、対象ファイルがDELETEされた場合
 			if(saveDir != string.Empty) 
 			{
-				if(!Directory.Exists(saveDir)) 
+				if(!Directory.Exists(tempCidDir)) 
 				{
 					saveDir = "";
 					saveState = "";
@@ -1372,10 +1372,7 @@ namespace mapUpdate
 			{
 				//削除処理
 				common.writeLog(common.ErrorLevel.Level3, "進捗データ有り、一時保存フォルダが画面と異なる");
-				string path = NSBundle.MainBundle.BundlePath;
-				string pathName = path.Substring(path.LastIndexOf("/") + 1);
-				pathName = pathName.Substring(0, pathName.LastIndexOf("."));
-				string delDir = saveDir + "/" + pathName + "/";
+				string delDir = tempCidDir + "/";
 
 				try
 				{
@@ -1522,6 +1519,12 @@ namespace mapUpdate
 				common.Trace = ex.StackTrace;
 				common.writeLog(common.ErrorLevel.Level1, ex.Message);
 				common.writeLog(common.ErrorLevel.Level1, ex.StackTrace);
+				string sdstate = common.strSDState[(int)common.SDState];
+				string strArg = messages.getMsg("E999").Replace("%1", "007").Replace("%2", sdstate);
+				dlg1ButtonsController dlg = new dlg1ButtonsController(strArg, "017");
+				NSApplication.SharedApplication.RunModalForWindow(dlg.Window);
+				dlg.Close();
+				dlg.Dispose();
 				return false;
 			}
 		}
@@ -2038,7 +2041,7 @@ namespace mapUpdate
 			settings.Save();
 			common.writeLog(common.ErrorLevel.Level3, "設定ファイルの一時フォルダ変更:" + txtTmpFilePath.StringValue);
 
-			saveUpdateData();
+			if (!saveUpdateData()) return;
 
 			//画面010に遷移
 			frm010MapUpdateController ctlUpdate = new frm010MapUpdateController(this);

@@ -2195,6 +2195,10 @@ namespace mapUpdate
                     while (fileHash == string.Empty)
                     {
                     }
+                    if (fileHash == null)
+                    {
+                        throw new IOException("ファイルハッシュ値取得失敗：" + ckFiles[i]);
+                    }
 
                     //不整合チェック
                     if (checkSumValue.Contains(fileHash.ToUpper()))
@@ -2502,7 +2506,15 @@ namespace mapUpdate
         /// </summary>
         private void mainGetFileMD5Hash(string pFilename)
         {
-            fileHash = getFileMD5Hash(pFilename);
+            try
+            {
+                fileHash = getFileMD5Hash(pFilename);
+            }
+            catch (Exception)
+            {
+                //取得失敗はスレッド側で異常として扱う
+                fileHash = null;
+            }
         }
 
         /// <summary>
@@ -2659,19 +2671,22 @@ namespace mapUpdate
                         common.writeLog(common.ErrorLevel.Level3, "更新処理中止");
                         canceled = true;
                         flgCancelDlg = false;
-                        if (_binaryTask != null && _binaryTask.IsRunning)
-                            _binaryTask.Terminate();
+                        //スレッド側で破棄・クリアされても同じタスクを参照する
+                        NSTask binaryTask = _binaryTask;
+                        NSTask joinTask = _joinTask;
+                        if (binaryTask != null && binaryTask.IsRunning)
+                            binaryTask.Terminate();
                         else
                         {
-                            bool existsTask = _binaryTask != null;
+                            bool existsTask = binaryTask != null;
                             common.writeLog(common.ErrorLevel.Level3, "_binaryTask:" + existsTask);
                             if (existsTask)
                             {
-                                common.writeLog(common.ErrorLevel.Level3, "_binaryTask IsRunning:" + _binaryTask.IsRunning);
+                                common.writeLog(common.ErrorLevel.Level3, "_binaryTask IsRunning:" + binaryTask.IsRunning);
                             }
                         }
-                        if (_joinTask != null && _joinTask.IsRunning)
-                            _joinTask.Terminate();
+                        if (joinTask != null && joinTask.IsRunning)
+                            joinTask.Terminate();
 
                         //ダウンロードデータ削除有無
                         dlg2 = new dlg2ButtonsController(messages.getMsg("W003"), "残す", "削除",

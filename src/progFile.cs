@@ -31,7 +31,7 @@ namespace mapUpdate
                     {
                         string strRecode = sr.ReadLine();
 
-                        string[] strSplitRecode = strRecode.Split(',');
+                        string[] strSplitRecode = strRecode.Split(new char[] { ',' }, 3);
 
                         if (strSplitRecode[0] == common.MD5(pCid))
                         {

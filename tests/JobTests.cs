@@ -46,6 +46,7 @@ namespace MapUpdate.Tests
             app.Send("click btn1");
             Assert.True(app.Exited(30));
             Assert.DoesNotContain(Screen007, app.Output);
+            Assert.Matches("応答なし:\\S", env.AppLog);
         }
 
         [Fact]
@@ -146,6 +147,11 @@ namespace MapUpdate.Tests
             screen = env.Run("wait 有り", "click btnUpdate", "wait [E004]", "click btn1");
             Assert.Contains("[txtTmpFilePath] " + dir, screen);
             Assert.Contains("[E004]", screen);
+
+            // 一時フォルダに再開用のデータを書けなければ、更新を始めずに E999
+            Directory.CreateDirectory(dir + "/MapUpdate/" + mapUpdate.common.MD5(env.Cid) + "/updateInfo.csv");
+            screen = env.Run("wait 有り", "click btnUpdate", "wait [I001]", "click btnYes", "wait [E999]", "click btn1");
+            Assert.DoesNotContain("010 ====", screen);
         }
 
         [Fact]
@@ -258,6 +264,22 @@ namespace MapUpdate.Tests
             StoppedDuringDownload(env);
             string screen = env.Run("wait [I005]", "click btnNo", "wait 有り");
             Assert.Contains("[btnYes] 再開", screen);
+            Assert.False(Directory.Exists(env.TempCidDir));
+
+            // 進捗が残っていてもカードの一時フォルダが無ければ、バックアップから始める
+            StoppedDuringDownload(env);
+            Directory.Delete(env.TempCidDir, true);
+            env.Run("wait 有り", "click btnUpdate", "wait [I001]", "click btnYes", "wait [I002]", "click btn1", "wait なし");
+            Assert.DoesNotContain("バックアップ処理をスキップ", env.AppLog);
+            env.PutMap(Old);
+
+            // 別の一時フォルダを選ぶと、消すのはこのカードの一時データだけ
+            StoppedDuringDownload(env);
+            string other = env.Home + "/Documents/MapUpdate/OTHER";
+            Directory.CreateDirectory(other);
+            env.Run("wait [I005]", "click btnYes", "wait 有り", "click btnFileRef", "wait ==== 開く ====", "choose " + env.Dir,
+                "wait [txtTmpFilePath] " + env.Dir, "click btnUpdate", "wait [I001]", "click btnNo");
+            Assert.True(Directory.Exists(other));
             Assert.False(Directory.Exists(env.TempCidDir));
 
             StoppedDuringDownload(env);

@@ -28,6 +28,10 @@ namespace MapUpdate.Tests
                 Assert.Equal(e.Value, common.getProgState(ref state, ref dir));
                 Assert.Equal((e.Key, "/tmp/x"), (state, dir));
             }
+            // 一時フォルダのパスにカンマがあっても切らない
+            progFile.UpdateState("00FF", "1-1", "/tmp/a,b");
+            progFile.getState("00FF", ref state, ref dir);
+            Assert.Equal(("1-1", "/tmp/a,b"), (state, dir));
             progFile.deleteState("00FF");
             state = dir = "";
             Assert.Equal(common._progState.NoData, common.getProgState(ref state, ref dir));
